@@ -83,7 +83,7 @@ namespace SupportLib
                     // A faulted channel cannot be used again, so it is dropped and rebuilt from
                     // the same factory. With RecreateOnFault off, the faulted channel is returned
                     // as is.
-                    if (!Object.Equals(this.m_innerChannel, default(T)) && ((ICommunicationObject)this.m_innerChannel).State == CommunicationState.Faulted && m_recreateOnFault)
+                    if (!Object.Equals(this.m_innerChannel, default(T)) && ((ICommunicationObject)this.m_innerChannel).State >= CommunicationState.Closed && m_recreateOnFault)
                     {
                         this.m_innerChannel = default(T);
                     }

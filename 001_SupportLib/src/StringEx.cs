@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography;
 using System.IO;
 using System.Drawing.Imaging;
+using MongoDB.Bson;
 
 namespace SupportLib
 {
@@ -69,11 +70,11 @@ namespace SupportLib
 			return "application/unknown";
 		}
 
-        public static object ToDynamic(this MongoDB.Bson.BsonDocument doc)
+        public static object ToDynamic(this global::MongoDB.Bson.BsonDocument doc)
         {
             // Strict mode writes Bson-only types as plain JSON objects such as {"$oid": ...},
             // which JToken.Parse can read.
-            var settings = new MongoDB.Bson.IO.JsonWriterSettings { OutputMode = MongoDB.Bson.IO.JsonOutputMode.Strict };
+            var settings = new global::MongoDB.Bson.IO.JsonWriterSettings { OutputMode = global::MongoDB.Bson.IO.JsonOutputMode.Strict };
             var obj = Newtonsoft.Json.Linq.JToken.Parse(doc.ToJson(settings));
             return obj;
         }

@@ -126,7 +126,11 @@ namespace RevelService
 
 		protected override void OnStart(string[] args)
 		{
-            RequestAdditionalTime(60 * 1000);
+            try
+            {
+                RequestAdditionalTime(60 * 1000);
+            }
+            catch { }
 
             // Deploy + Logging
             try

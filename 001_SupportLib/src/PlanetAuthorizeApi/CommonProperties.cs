@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using Microsoft.Security.Application;
+using Encoder = Microsoft.Security.Application.Encoder;
 
 namespace SupportLib.PlanetAuthorizeApi
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Text;
 using Microsoft.Security.Application;
+using Encoder = Microsoft.Security.Application.Encoder;
 
 namespace SupportLib.PlanetAuthorizeApi
 {

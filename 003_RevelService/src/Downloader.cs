@@ -1,0 +1,10 @@
+namespace RevelService
+{
+    public class DownloadItem
+    {
+    }
+
+    public class Downloader
+    {
+    }
+}
