@@ -9,3 +9,5 @@ mkdir -p "$dir/C:\\REVEL/Media"
 for name in device.key jalnoza.xml Media timestamp affidavit.xml affidavittimestamp trace.log RevelPlayer.appref-ms; do
   ln -sfn "C:\\REVEL/$name" "$dir/C:\\REVEL\\$name"
 done
+# Mono's File.Exists is true for a dangling link: an empty timestamp stands for "no package yet".
+touch "$dir/C:\\REVEL/timestamp"

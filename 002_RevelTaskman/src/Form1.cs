@@ -40,7 +40,7 @@ namespace RevelTaskman
         }
         protected override void OnLoad(EventArgs e)
         {
-            Visible = false; // Hide form window.
+            BeginInvoke(new MethodInvoker(Hide)); // Hide form window once Application.Run has shown it.
             ShowInTaskbar = false; // Remove from taskbar.
             base.OnLoad(e);
         }
