@@ -107,6 +107,28 @@ namespace Tests
         }
 
         [Fact]
+        public void DataContractHashes_FollowTheirFields()
+        {
+            var at = new DateTime(2024, 3, 1, 9, 0, 0);
+            var key = Guid.NewGuid();
+            Assert.Equal(new SupportLib.Couchbase.PingLog { Timestamp = at, RegistrationKey = key, Type = 1 }.GetHashCode(),
+                new SupportLib.Couchbase.PingLog { Timestamp = at, RegistrationKey = key, Type = 1 }.GetHashCode());
+            Assert.NotEqual(new SupportLib.Couchbase.PingLog { Timestamp = at, Type = 1 }.GetHashCode(),
+                new SupportLib.Couchbase.PingLog { Timestamp = at, Type = 2 }.GetHashCode());
+            Assert.Equal(new SupportLib.Couchbase.PlayLog { Timestamp = at, FileId = 4 }.GetHashCode(),
+                new SupportLib.Couchbase.PlayLog { Timestamp = at, FileId = 4 }.GetHashCode());
+            Assert.NotEqual(new SupportLib.Couchbase.PlayLog { FileId = 4, UserId = 1 }.GetHashCode(),
+                new SupportLib.Couchbase.PlayLog { FileId = 4, UserId = 2 }.GetHashCode());
+            Assert.Equal(new SupportLib.DataContracts.Affidavit { FileId = 3, Timestamp = at }.GetHashCode(),
+                new SupportLib.DataContracts.Affidavit { FileId = 3, Timestamp = at }.GetHashCode());
+            Assert.NotEqual(new SupportLib.DataContracts.Affidavit { FileId = 3, Timestamp = at }.GetHashCode(),
+                new SupportLib.DataContracts.Affidavit { FileId = 3, Timestamp = at.AddTicks(1) }.GetHashCode());
+            var shadow = new SupportLib.DataContracts.ShadowEffectProperties { Direction = 315, Depth = 5, BlurRadius = 10, Opacity = 0.5, Color = "Black" };
+            Assert.Equal(shadow.GetHashCode(), new SupportLib.DataContracts.ShadowEffectProperties { Direction = 315, Depth = 5, BlurRadius = 2, Opacity = 0.5, Color = "Black" }.GetHashCode());
+            Assert.NotEqual(shadow.GetHashCode(), new SupportLib.DataContracts.ShadowEffectProperties { Direction = 315, Depth = 5, Opacity = 0.5, Color = "White" }.GetHashCode());
+        }
+
+        [Fact]
         public void ToDynamic_GivesTheDocumentAsJson()
         {
             var id = ObjectId.GenerateNewId();
