@@ -21,12 +21,7 @@ namespace Tests
 
         public MongoStandIn()
         {
-            _server = Process.Start(new ProcessStartInfo("python3",
-                $"\"{Path.Combine(RevelStandIn.Root, "stubs", "mongo_server.py")}\" --port 27017 --user MONGO_USER:MONGO_PASSWORD")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
+            _server = RevelStandIn.StartStub("mongo_server.py", "--port 27017 --user MONGO_USER:MONGO_PASSWORD");
             _server.StandardOutput.ReadLine();
         }
 

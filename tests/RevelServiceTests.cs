@@ -36,6 +36,16 @@ namespace Tests
             }
         }
 
+        /// <summary>Starts a python3 stand-in from stubs/, its output redirected.</summary>
+        public static Process StartStub(string script, string arguments)
+        {
+            return Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Root, "stubs", script)}\" {arguments}")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+        }
+
         public static string NewFolder()
         {
             return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "revel-" + Guid.NewGuid().ToString("N"))).FullName;
@@ -51,12 +61,7 @@ namespace Tests
                 "<jalnoza><template><module><option name='File' value='new.jpg'/></module></template>" +
                 "<playlist><source><value>clip.mp4</value></source><source><value>kept.jpg</value></source></playlist></jalnoza>");
 
-            _server = Process.Start(new ProcessStartInfo("python3",
-                $"\"{Path.Combine(Root, "stubs", "revel_service.py")}\" --port 8765 --package \"{Package}\" --store \"{Store}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
+            _server = StartStub("revel_service.py", $"--port 8765 --package \"{Package}\" --store \"{Store}\"");
             _server.OutputDataReceived += (s, e) => { if (e.Data != null) Requests.Enqueue(e.Data); };
             _server.BeginOutputReadLine();
             Wait.For(() => Requests.Any());

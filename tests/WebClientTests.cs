@@ -23,14 +23,9 @@ namespace Tests
 
         public WebStandIn()
         {
-            _server = Process.Start(new ProcessStartInfo("python3",
-                $"\"{Path.Combine(RevelStandIn.Root, "stubs", "web_services.py")}\" --port 8780 " +
+            _server = RevelStandIn.StartStub("web_services.py", "--port 8780 " +
                 "--google-user printer@example.org:print-pass --printer p1:Front --printer p2:Back " +
-                "--mailchimp-list list1 --signalhq-list 7:VIP --vtiger-user admin:ACCESS_KEY_PLACEHOLDER")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
+                "--mailchimp-list list1 --signalhq-list 7:VIP --vtiger-user admin:ACCESS_KEY_PLACEHOLDER");
             _server.StandardOutput.ReadLine();
             Stubs.StandInRouting.Install(8780);
         }
