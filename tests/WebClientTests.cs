@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Threading;
 using SupportLib;
 using SupportLib.GoogleApi.CloudPrint;
@@ -23,11 +24,27 @@ namespace Tests
 
         public WebStandIn()
         {
+            KeepAppConfig();
             _server = RevelStandIn.StartStub("web_services.py", "--port 8780 " +
                 "--google-user printer@example.org:print-pass --printer p1:Front --printer p2:Back " +
                 "--mailchimp-list list1 --signalhq-list 7:VIP --vtiger-user admin:ACCESS_KEY_PLACEHOLDER");
             _server.StandardOutput.ReadLine();
             Stubs.StandInRouting.Install(8780);
+        }
+
+        /// <summary>
+        /// Under Mono, System.Web's first use replaces the process's configuration system with its web
+        /// one, which holds none of the test host's appSettings; the tests keep the host's own.
+        /// </summary>
+        public static void KeepAppConfig()
+        {
+            var field = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
+            if (field == null)
+                return;
+            ConfigurationManager.AppSettings.Get(0);
+            var own = field.GetValue(null);
+            System.Web.HttpUtility.UrlEncode("a b");
+            field.SetValue(null, own);
         }
 
         public void Approve(bool approve)

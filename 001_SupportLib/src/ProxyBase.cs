@@ -80,7 +80,7 @@ namespace SupportLib
                 // The lock keeps concurrent callers from each creating their own channel.
                 lock (this.m_channelLock)
                 {
-                    // A faulted channel cannot be used again, so it is dropped and rebuilt from
+                    // A faulted or aborted channel cannot be used again, so it is dropped and rebuilt from
                     // the same factory. With RecreateOnFault off, the faulted channel is returned
                     // as is.
                     if (!Object.Equals(this.m_innerChannel, default(T)) && ((ICommunicationObject)this.m_innerChannel).State >= CommunicationState.Closed && m_recreateOnFault)
