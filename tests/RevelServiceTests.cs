@@ -145,7 +145,13 @@ namespace Tests
 
         Task IJobListener.JobToBeExecuted(IJobExecutionContext context, CancellationToken cancellationToken) => Task.CompletedTask;
 
-        Task IJobListener.JobExecutionVetoed(IJobExecutionContext context, CancellationToken cancellationToken) => Task.CompletedTask;
+        Task IJobListener.JobExecutionVetoed(IJobExecutionContext context, CancellationToken cancellationToken)
+        {
+            Runs.AddOrUpdate(context.JobDetail.Key.Name + " vetoed", 1, (k, n) => n + 1);
+            return Task.CompletedTask;
+        }
+
+        public static Semaphore Downloading => DownloadSemaphore;
 
         Task IJobListener.JobWasExecuted(IJobExecutionContext context, JobExecutionException jobException, CancellationToken cancellationToken)
         {
@@ -248,6 +254,26 @@ namespace Tests
         }
 
         [Fact]
+        public void Watchdog_RunsEveryWatchdogTimeAndIsVetoedDuringADownload()
+        {
+            using (var device = new Device("DOG-1", "watchdogtime='00:00:01'"))
+            {
+                device.Start();
+                Wait.For(() => device.Runs.GetOrAdd("WatchdogJob", 0) >= 2);
+
+                Assert.True(Device.Downloading.WaitOne(5000));
+                Wait.For(() => device.Runs.GetOrAdd("WatchdogJob vetoed", 0) >= 1);
+                var runs = device.Runs["WatchdogJob"];
+                Wait.For(() => device.Runs["WatchdogJob vetoed"] >= 3);
+                Assert.Equal(runs, device.Runs["WatchdogJob"]);
+                Device.Downloading.Release();
+
+                Wait.For(() => device.Runs["WatchdogJob"] > runs);
+                Assert.Empty(device.Failures);
+            }
+        }
+
+        [Fact]
         public void Start_WithoutDeviceKeyGoesNoFurther()
         {
             using (var device = new Device(key: null))
@@ -259,7 +285,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Start_TakesTheDeviceConfigTimes()
+        public void Start_TakesTheDeviceConfigTimesAndStopShutsTheSchedulerDown()
         {
             using (var device = new Device("CFG-1", "updatetime='00:05:00' watchdogtime='00:00:03' reboottime='03:30'"))
             {
@@ -271,6 +297,8 @@ namespace Tests
                 Assert.Equal(TimeSpan.FromSeconds(3), watchdog.RepeatInterval);
                 Assert.Equal(3, reboot.StartTimeOfDay.Hour);
                 Assert.Equal(30, reboot.StartTimeOfDay.Minute);
+                device.Dispose();
+                Assert.True(device.Scheduler.IsShutdown);
             }
         }
 
