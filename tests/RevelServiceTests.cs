@@ -183,7 +183,7 @@ namespace Tests
                 device.RunAndWait("CommandJob");
                 Wait.For(() => device.Runs.ContainsKey("PackageJob"));
 
-                Assert.Contains(_standIn.Requests, r => r == "POST /v2/Package/Get/PKG-1?force=true 200");
+                Wait.For(() => _standIn.Requests.Contains("POST /v2/Package/Get/PKG-1?force=true 200"));
                 Assert.Equal("20240301120000", File.ReadAllText(device.Revel("timestamp")).Trim());
                 Assert.Equal(new[] { "clip.mp4", "kept.jpg", "new.jpg" },
                     Directory.GetFiles(device.Revel("Media")).Select(Path.GetFileName).OrderBy(n => n));
@@ -191,7 +191,7 @@ namespace Tests
 
                 File.AppendAllText(device.Revel("jalnoza.xml"), "<!-- local -->");
                 device.RunAndWait("PackageJob");
-                Assert.Contains(_standIn.Requests, r => r == "POST /v2/Package/Get/PKG-1 304");
+                Wait.For(() => _standIn.Requests.Contains("POST /v2/Package/Get/PKG-1 304"));
                 Assert.EndsWith("<!-- local -->", File.ReadAllText(device.Revel("jalnoza.xml")));
                 Assert.Empty(device.Failures);
             }
@@ -247,7 +247,7 @@ namespace Tests
                 _standIn.Queue("CMD-1", "volume");
                 device.RunAndWait("CommandJob");
 
-                Assert.Contains(_standIn.Requests, r => r == "GET /v2/Device/Command/Get/CMD-1 200");
+                Wait.For(() => _standIn.Requests.Contains("GET /v2/Device/Command/Get/CMD-1 200"));
                 Assert.Empty(device.Failures);
                 Assert.False(device.Runs.ContainsKey("PackageJob"));
             }
