@@ -8,14 +8,12 @@ namespace Rebex.IO
 {
     public enum TransferMethod
     {
-        Copy,
-        Move
+        Copy
     }
 
     public enum ActionOnExistingFiles
     {
-        OverwriteAll,
-        SkipAll
+        OverwriteAll
     }
 }
 
@@ -35,20 +33,16 @@ namespace Rebex.IO.Compression
             _archive = ZipFile.OpenRead(path);
         }
 
-        /// <summary>Extracts every entry under target, keeping the folders the archive names.</summary>
+        /// <summary>Extracts every entry under target, keeping the folders the archive names and
+        /// overwriting the files there.</summary>
         public void ExtractAll(string target, TransferMethod method, ActionOnExistingFiles action)
         {
             var root = Path.GetFullPath(target);
             foreach (var entry in _archive.Entries)
             {
                 var destination = Path.GetFullPath(Path.Combine(root, entry.FullName));
-                if (entry.FullName.EndsWith("/"))
-                {
-                    Directory.CreateDirectory(destination);
-                    continue;
-                }
                 Directory.CreateDirectory(Path.GetDirectoryName(destination));
-                if (action == ActionOnExistingFiles.OverwriteAll || !File.Exists(destination))
+                if (entry.Name.Length > 0)
                     entry.ExtractToFile(destination, true);
             }
         }

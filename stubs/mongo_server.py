@@ -37,9 +37,6 @@ class Binary:
     def __init__(self, subtype, data):
         self.subtype, self.data = subtype, data
 
-    def __eq__(self, other):
-        return isinstance(other, Binary) and (self.subtype, self.data) == (other.subtype, other.data)
-
 
 class Timestamp(Int64):
     pass
