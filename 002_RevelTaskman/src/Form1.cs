@@ -15,6 +15,7 @@ namespace RevelTaskman
         public Form1()
         {
             InitializeComponent();
+            ShowInTaskbar = false; // Remove from taskbar.
             Load += Form1_Load;
             _interopService = new RevelInteropService(this);
             _interopService.Opened += _interopService_Opened;
@@ -41,7 +42,6 @@ namespace RevelTaskman
         protected override void OnLoad(EventArgs e)
         {
             BeginInvoke(new MethodInvoker(Hide)); // Hide form window once Application.Run has shown it.
-            ShowInTaskbar = false; // Remove from taskbar.
             base.OnLoad(e);
         }
         protected override void OnClosed(EventArgs e)
