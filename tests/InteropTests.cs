@@ -40,6 +40,21 @@ namespace Tests
             public void Ping() => Invoke("Ping");
         }
 
+        [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
+        private class ConfiguredInterop : ProxyBase<IRevelInteropService>, IRevelInteropCallback
+        {
+            public readonly Callback Calls = new Callback();
+
+            public ConfiguredInterop() : base("interop")
+            {
+            }
+
+            public void StartProcess(string filename) => Calls.StartProcess(filename);
+            public string SendCommand(string cmd, string arg) => null;
+            public void Pong() => Calls.Pong();
+            public void SendCommandOneWay(string cmd, string arg) => Calls.SendCommandOneWay(cmd, arg);
+        }
+
         private static ServiceHost Host(string address)
         {
             var host = new ServiceHost(typeof(global::RevelService.RevelnteropService));
@@ -73,6 +88,22 @@ namespace Tests
             proxy.RetryAfterException = false;
             var failure = Record.Exception(() => proxy.Subscribe());
             Assert.True(failure is CommunicationException || failure is TimeoutException);
+        }
+
+        [Fact]
+        public void ProxyNamedByItsEndpointConfiguration_AnswersTheCallbacksItself()
+        {
+            var host = Host("net.tcp://127.0.0.1:8791/RevelInteropService");
+            try
+            {
+                var proxy = new ConfiguredInterop();
+                proxy.InnerChannel.Ping();
+                Assert.Equal("Pong", proxy.Calls.Next());
+            }
+            finally
+            {
+                host.Abort();
+            }
         }
     }
 }

@@ -53,7 +53,8 @@ namespace SupportLib
         {
             lock (this.m_channelLock)
             {
-                this.m_innerChannelFactory = new DuplexChannelFactory<T>(endpointConfigurationName);
+                // Without a callback argument the proxy itself answers the callbacks.
+                this.m_innerChannelFactory = new DuplexChannelFactory<T>(this, endpointConfigurationName);
             }
         }
 
@@ -80,11 +81,12 @@ namespace SupportLib
                 // The lock keeps concurrent callers from each creating their own channel.
                 lock (this.m_channelLock)
                 {
-                    // A faulted or aborted channel cannot be used again, so it is dropped and rebuilt from
-                    // the same factory. With RecreateOnFault off, the faulted channel is returned
-                    // as is.
+                    // A faulted or aborted channel cannot be used again, so it is aborted, dropped and
+                    // rebuilt from the same factory. With RecreateOnFault off, the faulted channel is
+                    // returned as is.
                     if (!Object.Equals(this.m_innerChannel, default(T)) && ((ICommunicationObject)this.m_innerChannel).State >= CommunicationState.Closed && m_recreateOnFault)
                     {
+                        ((ICommunicationObject)this.m_innerChannel).Abort();
                         this.m_innerChannel = default(T);
                     }
                     if (Object.Equals(this.m_innerChannel, default(T)))
