@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
@@ -169,17 +170,20 @@ namespace Tests
         [Fact]
         public void SmsFinder_SendsTheMessageCutTo160()
         {
-            string Send(SmsFinder sms)
+            var answers = new BlockingCollection<string>();
+            string Send(SmsFinder sms, string name)
             {
-                string answer = null;
-                var done = new ManualResetEventSlim();
-                sms.Send("5550100", new string('x', 300), a => { answer = a; done.Set(); });
-                Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+                sms.Send("5550100", new string('x', 300), a => answers.Add(name + ": " + a));
+                Assert.True(answers.TryTake(out var answer, TimeSpan.FromSeconds(10)));
                 return answer;
             }
 
-            Assert.StartsWith("ID: ", Send(new SmsFinder()));
-            Assert.Equal("Err: 1", Send(new SmsFinder("sms-user", "wrong", new Uri("http://127.0.0.1:8780"))));
+            var finder = new SmsFinder();
+            Assert.StartsWith("first: ID: ", Send(finder, "first"));
+            Assert.StartsWith("second: ID: ", Send(finder, "second"));
+            Assert.Equal("wrong: Err: 1", Send(new SmsFinder("sms-user", "wrong", new Uri("http://127.0.0.1:8780")), "wrong"));
+            Assert.Equal("unreachable: ", Send(new SmsFinder(new Uri("http://127.0.0.1:1")), "unreachable"));
+            Assert.Empty(answers);
         }
 
         [Fact]

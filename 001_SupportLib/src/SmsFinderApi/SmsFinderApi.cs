@@ -54,16 +54,16 @@ namespace SupportLib.SmsFinderApi
 			// TruncateEx is an extension method defined outside this class.
 			var query = String.Format("{0}/sendmsg?user={1}&passwd={2}&cat=1&to={3}&text={4}", ServiceUrl, Encoder.UrlEncode(Username), Encoder.UrlEncode(Password), Encoder.UrlEncode(to), Encoder.UrlEncode(msg.TruncateEx(160)));
 			
-			// A new handler is added on every call, so after n calls to Send each completion runs
-			// n handlers. The client is also disposed inside the handler, so a later Send on the
-			// same instance reuses a disposed client. e.Result throws if the request failed.
-			_client.DownloadStringCompleted += (sender, e) => {
+			// Each call has its own client, disposed once its request completes. A failed request
+			// gives the callback null.
+			var client = new WebClient();
+			client.DownloadStringCompleted += (sender, e) => {
 				if (callback != null)
-					callback(e.Result);
+					callback(e.Error == null ? e.Result : null);
 				
 				(e.UserState as WebClient).Dispose();
 			};
-			_client.DownloadStringAsync(new Uri(query), _client);
+			client.DownloadStringAsync(new Uri(query), client);
 		}
 		
 		protected virtual void Dispose(bool disposing)
