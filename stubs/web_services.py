@@ -179,7 +179,9 @@ class Handler(BaseHTTPRequestHandler):
                 answer.update(response="1", response_code="100", customer_vault_id=vault_id,
                               responsetext="Customer Added" if adding else "Customer Update Successful")
         elif field("type") in ("auth", "sale", "credit"):
-            if not field("ccnumber") and vault_id not in self.state.vault:
+            if not re.fullmatch(r"\d+(\.\d+)?", field("amount")):
+                answer["responsetext"] = "Invalid amount REFID:%d" % next(ids)
+            elif not field("ccnumber") and vault_id not in self.state.vault:
                 answer["responsetext"] = "Invalid Credit Card Number REFID:%d" % next(ids)
             elif self.state.approve:
                 answer.update(response="1", responsetext="SUCCESS", authcode="%06d" % next(ids), transactionid=str(next(ids)),

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -123,7 +124,10 @@ namespace Tests
                 CreditCardExpiration = "1230", CVV = "999", FirstName = "Jo", Amount = 12.5m
             };
 
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE"); // 12,5 in this culture; the gateway takes 12.5
             var declined = Assert.Throws<PaymentGatewayException>(() => gateway.Sale());
+            CultureInfo.CurrentCulture = culture;
             Assert.Equal("2", declined.Response["response"]);
             Assert.Equal("Transaction was declined by processor", ResponseCodes.GatewayResponseCodes[int.Parse(declined.Response["response_code"])]);
 

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Microsoft.Security.Application;
 using Encoder = Microsoft.Security.Application.Encoder;
@@ -18,9 +19,7 @@ namespace SupportLib.PlanetAuthorizeApi
             queryString.Append("https://secure.planetauthorizegateway.com/api/transact.php?");
             AppendProperties(queryString);
             queryString.Append(string.Format("&type=auth"));
-            // The "G" format uses the current culture, so a culture with a comma decimal separator
-            // sends "12,5" instead of "12.5".
-            queryString.Append(string.Format("&amount={0}", Encoder.UrlEncode(Amount.ToString("G"))));
+            queryString.Append(string.Format("&amount={0}", Encoder.UrlEncode(Amount.ToString("G", CultureInfo.InvariantCulture))));
             return Process(queryString.ToString());
         }
 
@@ -30,7 +29,7 @@ namespace SupportLib.PlanetAuthorizeApi
             queryString.Append("https://secure.planetauthorizegateway.com/api/transact.php?");
             AppendProperties(queryString);
             queryString.Append(string.Format("&type=sale"));
-            queryString.Append(string.Format("&amount={0}", Encoder.UrlEncode(Amount.ToString("G"))));
+            queryString.Append(string.Format("&amount={0}", Encoder.UrlEncode(Amount.ToString("G", CultureInfo.InvariantCulture))));
             return Process(queryString.ToString());
         }
 
@@ -40,7 +39,7 @@ namespace SupportLib.PlanetAuthorizeApi
             queryString.Append("https://secure.planetauthorizegateway.com/api/transact.php?");
             AppendProperties(queryString);
             queryString.Append(string.Format("&type=credit"));
-            queryString.Append(string.Format("&amount={0}", Encoder.UrlEncode(Amount.ToString("G"))));
+            queryString.Append(string.Format("&amount={0}", Encoder.UrlEncode(Amount.ToString("G", CultureInfo.InvariantCulture))));
             return Process(queryString.ToString());
         }
 
