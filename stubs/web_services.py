@@ -46,7 +46,7 @@ class State:
         self.signalhq_lists = {int(l.split(":", 1)[0]): {"name": l.split(":", 1)[1], "subscriptions": []} for l in args.signalhq_list}
         self.sms = tuple(args.sms.split(":", 1))
         self.vtiger_keys = dict(u.split(":", 1) for u in args.vtiger_user)
-        self.vtiger_tokens, self.vtiger_sessions, self.vtiger_records = set(), {}, {}
+        self.vtiger_tokens, self.vtiger_sessions, self.vtiger_records = {}, {}, {}
 
 
 class Handler(BaseHTTPRequestHandler):
@@ -240,15 +240,16 @@ class Handler(BaseHTTPRequestHandler):
         fail = lambda code, message: self.json({"success": False, "error": {"code": code, "message": message}})
         if operation == "getchallenge":
             token = hashlib.md5(os.urandom(16)).hexdigest()[:13]
-            self.state.vtiger_tokens.add(token)
+            self.state.vtiger_tokens[token] = params.get("username")
             now = int(time.time())
             return self.json({"success": True, "result": {"token": token, "serverTime": now, "expireTime": now + 300}})
         if operation == "login":
             key = self.state.vtiger_keys.get(params.get("username"))
-            match = [t for t in self.state.vtiger_tokens if key and hashlib.md5((t + key).encode()).hexdigest() == params.get("accessKey")]
+            match = [t for t, user in self.state.vtiger_tokens.items()
+                     if key and user == params.get("username") and hashlib.md5((t + key).encode()).hexdigest() == params.get("accessKey")]
             if not match:
                 return fail("INVALID_USER_CREDENTIALS", "Invalid username or password")
-            self.state.vtiger_tokens.discard(match[0])
+            del self.state.vtiger_tokens[match[0]]
             session = hashlib.md5(os.urandom(16)).hexdigest()
             self.state.vtiger_sessions[session] = "19x%d" % (list(self.state.vtiger_keys).index(params["username"]) + 1)
             return self.json({"success": True, "result": {"sessionName": session, "userId": self.state.vtiger_sessions[session],

@@ -31,11 +31,9 @@ namespace SupportLib.vTigerApi
 		/// </summary>
 		public Session Login(string username)
 		{
-			var client = new WebClient();
-			// The challenge is always requested for the fixed username in this URL, not for the
-			// username argument. The token it returns is then used to build the key for the
-			// argument's login.
-			var result = DeserializeJson<Response>(client.DownloadString(String.Format("{0}?operation=getchallenge&username=sales@company.example", ServiceUrl)));
+			using var client = new WebClient();
+			// The challenge is requested for the same username that then logs in with its token.
+			var result = DeserializeJson<Response>(client.DownloadString(String.Format("{0}?operation=getchallenge&username={1}", ServiceUrl, HttpUtility.UrlEncode(username))));
 
 			if (result.error != null)
 				return null;
@@ -47,7 +45,7 @@ namespace SupportLib.vTigerApi
 			// per challenge, so this value cannot be cached or reused.
 			parameters.Add("accessKey", ComputeMD5Hash(String.Format("{0}ACCESS_KEY_PLACEHOLDER", result.result.token)));
 			
-			var responseJson = System.Text.Encoding.Default.GetString(client.UploadValues(ServiceUrl, "POST", parameters));
+			var responseJson = System.Text.Encoding.UTF8.GetString(client.UploadValues(ServiceUrl, "POST", parameters));
 			
 			var accountsResult = DeserializeJson<Response>(responseJson);
 			
@@ -70,7 +68,7 @@ namespace SupportLib.vTigerApi
 		/// </summary>
 		public Response Logout(Session session)
 		{
-			var client = new WebClient();
+			using var client = new WebClient();
 			var result = DeserializeJson<Response>(client.DownloadString(String.Format("{0}?operation=logout&sessionName={1}", ServiceUrl, session.sessionName)));
 
 			if (result.error != null)
@@ -81,7 +79,7 @@ namespace SupportLib.vTigerApi
 
 		public void Describe(Session session, string module)
 		{
-			var client = new WebClient();
+			using var client = new WebClient();
 			// Writes the raw response to the console and returns nothing. The module name goes
 			// into the URL unencoded.
 			Console.WriteLine(client.DownloadString(String.Format("{0}?operation=describe&sessionName={1}&elementType={2}", ServiceUrl, session.sessionName, module)));
@@ -89,7 +87,7 @@ namespace SupportLib.vTigerApi
 
 		public vTigerResult<T> Query<T>(Session session, string query)
 		{
-			var client = new WebClient();
+			using var client = new WebClient();
 			// The query text is URL-encoded and sent as-is. Its result is deserialized as
 			// vTigerResult<T>, so T must fit the shape the query returns.
 			return DeserializeJson<vTigerResult<T>>(client.DownloadString(String.Format("{0}?operation=query&sessionName={1}&query={2}", ServiceUrl, session.sessionName, HttpUtility.UrlEncode(query))));
@@ -132,7 +130,7 @@ namespace SupportLib.vTigerApi
 		/// </summary>
 		protected vTigerResult<K> Create<K,T>(Session session, T element)
 		{
-			var client  = new WebClient();
+			using var client  = new WebClient();
 			var typeStr = typeof(T).ToString();
 			
 			var parameters = new NameValueCollection();
@@ -141,14 +139,14 @@ namespace SupportLib.vTigerApi
 			parameters.Add("element", SerializeJson<T>(element));
 			parameters.Add("elementType", typeStr.Substring(typeStr.LastIndexOf(".") + 1));
 			
-			var responseJson = System.Text.Encoding.Default.GetString(client.UploadValues(ServiceUrl, "POST", parameters));
+			var responseJson = System.Text.Encoding.UTF8.GetString(client.UploadValues(ServiceUrl, "POST", parameters));
 
 			return DeserializeJson<vTigerResult<K>>(responseJson);
 		}
 		
 		protected vTigerResult<T> Retrieve<T>(Session session, string id)
 		{
-			var client = new WebClient();
+			using var client = new WebClient();
 			return DeserializeJson<vTigerResult<T>>(client.DownloadString(String.Format("{0}?operation=retrieve&sessionName={1}&id={2}", ServiceUrl, session.sessionName, HttpUtility.UrlEncode(id))));
 		}
 
@@ -158,14 +156,14 @@ namespace SupportLib.vTigerApi
 		/// </summary>
 		protected vTigerResult<K> Update<K,T>(Session session, T element)
 		{
-			var client  = new WebClient();
+			using var client  = new WebClient();
 			
 			var parameters = new NameValueCollection();
 			parameters.Add("operation", "update");
 			parameters.Add("sessionName", session.sessionName);
 			parameters.Add("element", SerializeJson<T>(element));
 			
-			var responseJson = System.Text.Encoding.Default.GetString(client.UploadValues(ServiceUrl, "POST", parameters));
+			var responseJson = System.Text.Encoding.UTF8.GetString(client.UploadValues(ServiceUrl, "POST", parameters));
 
 			return DeserializeJson<vTigerResult<K>>(responseJson);
 		}
@@ -191,7 +189,7 @@ namespace SupportLib.vTigerApi
 			using (var stream = new MemoryStream())
 			{
 				serializer.WriteObject(stream, obj);
-				return Encoding.Default.GetString(stream.ToArray());
+				return Encoding.UTF8.GetString(stream.ToArray());
 			}
 		}
 		
