@@ -27,7 +27,7 @@ namespace SupportLib
             string phone,
             string business)
         {
-            var webClient = new WebClient();
+            using var webClient = new WebClient { Encoding = Encoding.UTF8 };
             var json = new MyJsonDictionary<string, object>();
 
             var jsonAddr = new MyJsonDictionary<string, object>();
@@ -74,7 +74,7 @@ namespace SupportLib
             using (var mem = new System.IO.MemoryStream())
             {
                 serializer.WriteObject(mem, obj);
-                return Encoding.Default.GetString(mem.ToArray());
+                return Encoding.UTF8.GetString(mem.ToArray());
             }
         }
 

@@ -16,7 +16,7 @@ namespace SupportLib
         /// </summary>
         public static string Validate(string EncodedResponse)
         {
-            var client = new WebClient();
+            using var client = new WebClient();
             var privatekey = ConfigurationManager.AppSettings["RecaptchaSecretKey"];
 
             string result = client.DownloadString(

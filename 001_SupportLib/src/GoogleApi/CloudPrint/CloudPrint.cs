@@ -187,7 +187,7 @@ namespace SupportLib.GoogleApi.CloudPrint
                     // rather than file data.
                     values.Add("capabilities", "{\"capabilities\":[]}");
                     values.Add("contentType", "url");
-                    values.Add("title", HttpUtility.UrlEncode(title));
+                    values.Add("title", title);
                     values.Add("content", url);
 
                     var result = client.UploadValues(string.Format("https://www.google.com/cloudprint/submit?printerid={0}&output=json", printerId), "POST", values);
@@ -219,7 +219,7 @@ namespace SupportLib.GoogleApi.CloudPrint
                 NameValueCollection values = new NameValueCollection();
                 values.Add("capabilities", "{\"capabilities\":[]}");
                 values.Add("contentType", GetContentType(fileName));
-                values.Add("title", HttpUtility.UrlEncode(title));
+                values.Add("title", title);
 
                 // Calls the multipart overload, not SubmitJob(Uri), so there is no recursion back
                 // into PrintFile.
@@ -250,45 +250,50 @@ namespace SupportLib.GoogleApi.CloudPrint
             httpWebRequest.Headers.Add("X-CloudPrint-Proxy", Source);
             httpWebRequest.Credentials = CredentialCache.DefaultCredentials;
             Stream rs = httpWebRequest.GetRequestStream();
-
-            // The body order is: opening boundary, file part, one part per form field, then the
-            // closing boundary ending in "--".
-            rs.Write(boundarybytes, 0, boundarybytes.Length);
-
-            string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
-            // The file part's Content-Type is the contentType value, so for a PDF it reads
-            // "dataUrl".
-            string header = string.Format(headerTemplate, "content", HttpUtility.UrlEncode(fileName), nvc["contentType"]);
-            byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
-            rs.Write(headerbytes, 0, headerbytes.Length);
-
-            if (nvc["contentType"].Equals("dataUrl"))
+            try
             {
-                // data:application/pdf;base64,
-                byte[] dataUrlbytes = System.Text.Encoding.Default.GetBytes(string.Format("data:{0};base64,{1}", "application/pdf", Convert.ToBase64String(File.ReadAllBytes(fileName))));
-                rs.Write(dataUrlbytes, 0, dataUrlbytes.Length);
-            }
-            else
-            {
-                byte[] buffer = File.ReadAllBytes(fileName);
-                rs.Write(buffer, 0, buffer.Length);
-            }
-
-            string formitemTemplate = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
-            // capabilities, contentType and title are each sent as a plain field after the file
-            // part.
-            foreach (string key in nvc.Keys)
-            {
+                // The body order is: opening boundary, file part, one part per form field, then the
+                // closing boundary ending in "--".
                 rs.Write(boundarybytes, 0, boundarybytes.Length);
-                string formitem = string.Format(formitemTemplate, key, nvc[key]);
-                byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
-                rs.Write(formitembytes, 0, formitembytes.Length);
-            }
 
-            byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
-            rs.Write(trailer, 0, trailer.Length);
-            // The request stream must be closed before GetResponse, or the body is incomplete.
-            rs.Close();
+                string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\nContent-Type: {2}\r\n\r\n";
+                // The file part's Content-Type is the contentType value, so for a PDF it reads
+                // "dataUrl".
+                string header = string.Format(headerTemplate, "content", HttpUtility.UrlEncode(fileName), nvc["contentType"]);
+                byte[] headerbytes = System.Text.Encoding.UTF8.GetBytes(header);
+                rs.Write(headerbytes, 0, headerbytes.Length);
+
+                if (nvc["contentType"].Equals("dataUrl"))
+                {
+                    // data:application/pdf;base64,
+                    byte[] dataUrlbytes = System.Text.Encoding.Default.GetBytes(string.Format("data:{0};base64,{1}", "application/pdf", Convert.ToBase64String(File.ReadAllBytes(fileName))));
+                    rs.Write(dataUrlbytes, 0, dataUrlbytes.Length);
+                }
+                else
+                {
+                    byte[] buffer = File.ReadAllBytes(fileName);
+                    rs.Write(buffer, 0, buffer.Length);
+                }
+
+                string formitemTemplate = "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}";
+                // capabilities, contentType and title are each sent as a plain field after the file
+                // part.
+                foreach (string key in nvc.Keys)
+                {
+                    rs.Write(boundarybytes, 0, boundarybytes.Length);
+                    string formitem = string.Format(formitemTemplate, key, nvc[key]);
+                    byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
+                    rs.Write(formitembytes, 0, formitembytes.Length);
+                }
+
+                byte[] trailer = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "--\r\n");
+                rs.Write(trailer, 0, trailer.Length);
+            }
+            finally
+            {
+                // The request stream must be closed before GetResponse, or the body is incomplete.
+                rs.Close();
+            }
 
             using (WebResponse wr = httpWebRequest.GetResponse())
             {
