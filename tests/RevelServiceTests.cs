@@ -269,6 +269,16 @@ namespace Tests
                 Device.Downloading.Release();
 
                 Wait.For(() => device.Runs["WatchdogJob"] > runs);
+
+                // A getpackage command while a download holds the semaphore is vetoed too and leaves it held.
+                Wait.For(() => device.Runs.ContainsKey("PackageJob") || device.Runs.ContainsKey("PackageJob vetoed"));
+                Assert.True(Device.Downloading.WaitOne(5000));
+                var vetoed = device.Runs.GetOrAdd("PackageJob vetoed", 0);
+                _standIn.Queue("DOG-1", "getpackage");
+                device.RunAndWait("CommandJob");
+                Wait.For(() => device.Runs["PackageJob vetoed"] > vetoed);
+                Assert.False(Device.Downloading.WaitOne(0));
+                Device.Downloading.Release();
                 Assert.Empty(device.Failures);
             }
         }

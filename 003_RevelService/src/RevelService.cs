@@ -96,7 +96,9 @@ namespace RevelService
             LogProvider.SetCurrentLogProvider(new QuartzLogProvider());
             _scheduler.Context.Put("Instance", this);
             _scheduler.ListenerManager.AddJobListener(new PackageJobListener(), OrMatcher<JobKey>.Or(KeyMatcher<JobKey>.KeyEquals(new JobKey("PackageJob")), KeyMatcher<JobKey>.KeyEquals(new JobKey("WatchdogJob")))); 
-            _scheduler.ListenerManager.AddTriggerListener(new PackageTriggerListener(), OrMatcher<TriggerKey>.Or(KeyMatcher<TriggerKey>.KeyEquals(new TriggerKey("PackageTrigger")), KeyMatcher<TriggerKey>.KeyEquals(new TriggerKey("WatchdogTrigger"))));
+            // Every trigger of the two jobs, manual ones (getpackage) too, takes the veto, as the job
+            // listener releases after every run of them.
+            _scheduler.ListenerManager.AddTriggerListener(new PackageTriggerListener(), GroupMatcher<TriggerKey>.AnyGroup());
 
             // Setup RevelInteropService
             NetNamedPipeBinding binding = new NetNamedPipeBinding
@@ -649,7 +651,10 @@ namespace RevelService
 					}
                 }
             }
-			catch {}
+			catch (Exception ex)
+			{
+				Log.Error(ex, "LoadDeviceConfig");
+			}
 		}
 
 		protected void StartProcess()
@@ -733,6 +738,9 @@ namespace RevelService
 
             public Task<bool> VetoJobExecution(ITrigger trigger, IJobExecutionContext context, CancellationToken cancellationToken = default(CancellationToken))
             {
+                if (trigger.JobKey.Name != "PackageJob" && trigger.JobKey.Name != "WatchdogJob")
+                    return Task.FromResult(false);
+
                 try
                 {
                     if (!DownloadSemaphore.WaitOne(10))
