@@ -31,7 +31,7 @@ namespace SupportLib.vTigerApi
 		/// </summary>
 		public Session Login(string username)
 		{
-			using var client = new WebClient();
+			using var client = new WebClient { Encoding = Encoding.UTF8 };
 			// The challenge is requested for the same username that then logs in with its token.
 			var result = DeserializeJson<Response>(client.DownloadString(String.Format("{0}?operation=getchallenge&username={1}", ServiceUrl, HttpUtility.UrlEncode(username))));
 
@@ -68,7 +68,7 @@ namespace SupportLib.vTigerApi
 		/// </summary>
 		public Response Logout(Session session)
 		{
-			using var client = new WebClient();
+			using var client = new WebClient { Encoding = Encoding.UTF8 };
 			var result = DeserializeJson<Response>(client.DownloadString(String.Format("{0}?operation=logout&sessionName={1}", ServiceUrl, session.sessionName)));
 
 			if (result.error != null)
@@ -79,7 +79,7 @@ namespace SupportLib.vTigerApi
 
 		public void Describe(Session session, string module)
 		{
-			using var client = new WebClient();
+			using var client = new WebClient { Encoding = Encoding.UTF8 };
 			// Writes the raw response to the console and returns nothing. The module name goes
 			// into the URL unencoded.
 			Console.WriteLine(client.DownloadString(String.Format("{0}?operation=describe&sessionName={1}&elementType={2}", ServiceUrl, session.sessionName, module)));
@@ -87,7 +87,7 @@ namespace SupportLib.vTigerApi
 
 		public vTigerResult<T> Query<T>(Session session, string query)
 		{
-			using var client = new WebClient();
+			using var client = new WebClient { Encoding = Encoding.UTF8 };
 			// The query text is URL-encoded and sent as-is. Its result is deserialized as
 			// vTigerResult<T>, so T must fit the shape the query returns.
 			return DeserializeJson<vTigerResult<T>>(client.DownloadString(String.Format("{0}?operation=query&sessionName={1}&query={2}", ServiceUrl, session.sessionName, HttpUtility.UrlEncode(query))));
@@ -146,7 +146,7 @@ namespace SupportLib.vTigerApi
 		
 		protected vTigerResult<T> Retrieve<T>(Session session, string id)
 		{
-			using var client = new WebClient();
+			using var client = new WebClient { Encoding = Encoding.UTF8 };
 			return DeserializeJson<vTigerResult<T>>(client.DownloadString(String.Format("{0}?operation=retrieve&sessionName={1}&id={2}", ServiceUrl, session.sessionName, HttpUtility.UrlEncode(id))));
 		}
 
