@@ -137,6 +137,8 @@ namespace Tests
         protected override void Dispose(bool disposing)
         {
             OnStop();
+            // The next device's factory would hand back this scheduler while it is still shutting down.
+            Wait.For(() => _scheduler.IsShutdown);
             Environment.CurrentDirectory = _previousDirectory;
             base.Dispose(disposing);
         }
